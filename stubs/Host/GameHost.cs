@@ -104,6 +104,9 @@ namespace Host
             for (int frame = 0; frame < count; frame++)
             {
                 FollowCamera();
+                // The game frees the cursor each frame unless something locks it again.
+                Cursor.lockState = CursorLockMode.None;
+                Cursor.visible = true;
                 Engine.Frame(FrameTime);
             }
             FollowCamera();
@@ -150,7 +153,7 @@ namespace Host
             Piece("piece_gate", "Iron");
             Piece("piece_woodwall", "Wood");
             GameObject creature = Prefab("Creature");
-            creature.AddComponent<Rigidbody>();
+            creature.AddComponent<Rigidbody>().isKinematic = true;
             Collider body = creature.AddComponent<Collider>();
             body.size = new Vector3(0.8f, 1.8f, 0.8f);
             body.center = new Vector3(0f, 0.9f, 0f);
@@ -353,6 +356,11 @@ namespace Host
                 Rigidbody? objectBody = gameObject.GetComponent<Rigidbody>();
                 Character? character = gameObject.GetComponent<Character>();
                 Container? container = gameObject.GetComponent<Container>();
+                ItemDrop? drop = gameObject.GetComponent<ItemDrop>();
+                if (drop != null)
+                {
+                    state.Append(" stack ").Append(drop.m_itemData.m_stack);
+                }
                 if (objectBody != null)
                 {
                     state.Append(" velocity ").Append(objectBody.linearVelocity).Append(" speed ").Append(F(objectBody.linearVelocity.magnitude));

@@ -143,7 +143,7 @@ namespace UnityEngine
                     return listCopy;
             }
             Type type = value.GetType();
-            if (type.IsValueType || type == typeof(string) || !type.IsSerializable || (type.Namespace ?? string.Empty).StartsWith("System", StringComparison.Ordinal))
+            if (type.IsValueType || type == typeof(string) || !IsSerializable(type) || (type.Namespace ?? string.Empty).StartsWith("System", StringComparison.Ordinal))
             {
                 return value;
             }
@@ -151,6 +151,10 @@ namespace UnityEngine
             CopyFields(value, copy, map);
             return copy;
         }
+
+#pragma warning disable SYSLIB0050 // [Serializable] marks the data the engine copies with its owner.
+        private static bool IsSerializable(Type type) => type.IsSerializable;
+#pragma warning restore SYSLIB0050
     }
 
     public class ScriptableObject : Object

@@ -58,7 +58,7 @@ namespace UnityEngine
     {
         public static Vector3 gravity = new Vector3(0f, -9.81f, 0f);
         private const float ContactGap = 0.001f;
-        private const float GroundFriction = 6f;
+        private const float GroundFriction = 10f;
 
         public static Collider[] OverlapSphere(Vector3 position, float radius) => OverlapSphere(position, radius, ~0, QueryTriggerInteraction.UseGlobal);
 
