@@ -41,5 +41,18 @@ namespace Metalbound.Tests
             Assert.Contains("-> (0.00, 1.00, 95.00)", state);
             Assert.DoesNotContain("-> (0.00, 1.00, 120.00)", state);
         }
+
+        [Fact]
+        public void EditedShortcutsNumbersAndFlagsAreReadFromTheConfigFile()
+        {
+            using HostSession session = new HostSession("[Controls]\nThrow coin = G + LeftShift\n[Visuals]\nEnable movement wind = false\n[Targeting]\nMaximum visible lines = 1\n");
+            session.Run(HostSession.Mistborn, "give Coins 3", "spawn piece_gate 0 1 8", "spawn piece_gate 4 1 8", "spawn piece_gate -4 1 8", "spawn piece_gate 8 1 8");
+            Assert.Contains("item $item_coins x3", session.Run("press G", "frames 1", "state"));
+            Assert.Contains("item $item_coins x2", session.Run("hold LeftShift", "press G", "frames 1", "release LeftShift", "state"));
+
+            string state = session.Run("hold LeftAlt", "hold Mouse1", "frames 10", "state");
+            Assert.Equal(2, HostSession.Count(state, "line Metalbound"));
+            Assert.Contains("wind particles 0", state);
+        }
     }
 }
