@@ -84,13 +84,8 @@ namespace UnityEngine
 
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain)
         {
-            this.width = width;
-            this.height = height;
             pixels = new Color[width * height];
         }
-
-        public int width { get; }
-        public int height { get; }
 
         public static Texture2D whiteTexture
         {
@@ -147,13 +142,10 @@ namespace UnityEngine
     {
         private readonly List<float> deathTimes = new List<float>();
         private int maxParticles = 1000;
-        private bool playing;
 
         public MainModule main => new MainModule(this);
         public EmissionModule emission => new EmissionModule();
         public ShapeModule shape => new ShapeModule();
-        public bool isPlaying => playing;
-
         public int particleCount
         {
             get
@@ -163,7 +155,10 @@ namespace UnityEngine
             }
         }
 
-        public void Play() => playing = true;
+        public void Play()
+        {
+            // Particles come only from Emit, so there is nothing to start.
+        }
 
         public void Emit(EmitParams emitParams, int count)
         {
