@@ -67,9 +67,7 @@ namespace UnityEngine
             List<Collider> found = new List<Collider>();
             foreach (Collider collider in Engine.FindAll<Collider>())
             {
-                Bounds bounds = collider.bounds;
-                Vector3 closest = new Vector3(Mathf.Clamp(position.x, bounds.min.x, bounds.max.x), Mathf.Clamp(position.y, bounds.min.y, bounds.max.y), Mathf.Clamp(position.z, bounds.min.z, bounds.max.z));
-                if ((closest - position).sqrMagnitude <= radius * radius)
+                if ((ClosestPoint(collider.bounds, position) - position).sqrMagnitude <= radius * radius)
                 {
                     found.Add(collider);
                 }
