@@ -1506,6 +1506,8 @@ namespace Metalbound
                 PersistReserve();
             }
             reserveOwner = player;
+            // The Tin Senses effect, if added, was added to the previous Player object.
+            tinFinderAdded = false;
             float legacyReserve;
             // The single combined-reserve key seeds any metal that has no key of its own. Without
             // either key, a new character starts at the starting-reserve setting, clamped to the

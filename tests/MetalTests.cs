@@ -56,6 +56,7 @@ namespace Metalbound.Tests
 
             Assert.Contains("camera fov 35.7", session.Run("hold Z", "frames 60", "state"));
             Assert.Contains("camera fov 65", session.Run("release Z", "frames 1", "state"));
+            Assert.Contains("status effects: Tin Senses", session.Run("respawn", "frames 1", "state"));
 
             Assert.Contains("center: Tin off", session.Run(HostSession.Wheel("Tin")));
             string off = session.Run("state");
