@@ -718,8 +718,8 @@ namespace Metalbound
             float tinMultiplier = GetTinSenseMultiplier();
             float effectiveEnemyRange = tinEnemySenseRange.Value * tinMultiplier;
             float effectiveProjectileRange = tinProjectileSenseRange.Value * tinMultiplier;
-            float enemyRange = Mathf.Max(effectiveEnemyRange, effectiveProjectileRange);
-            Collider[] colliders = Physics.OverlapSphere(player.GetCenterPoint(), enemyRange, ~0, QueryTriggerInteraction.Ignore);
+            float queryRange = Mathf.Max(effectiveEnemyRange, effectiveProjectileRange);
+            Collider[] colliders = Physics.OverlapSphere(player.GetCenterPoint(), queryRange, ~0, QueryTriggerInteraction.Ignore);
             HashSet<Character> enemiesSeen = new HashSet<Character>();
             HashSet<Projectile> projectilesSeen = new HashSet<Projectile>();
             List<Character> nearbyEnemies = new List<Character>();
@@ -2149,8 +2149,8 @@ namespace Metalbound
                 }
                 if (__instance == Player.m_localPlayer && Instance.IsPewterActive())
                 {
-                    float magicReduction = Mathf.Clamp(Instance.pewterPoisonResistance.Value * Instance.GetPewterBonusMultiplier(), 0f, 0.95f);
-                    hit.m_damage.m_poison *= 1f - magicReduction;
+                    float poisonReduction = Mathf.Clamp(Instance.pewterPoisonResistance.Value * Instance.GetPewterBonusMultiplier(), 0f, 0.95f);
+                    hit.m_damage.m_poison *= 1f - poisonReduction;
                     // General physical resistance is skipped on fall hits that Pewter has already
                     // reduced.
                     if (!protectingFromFallDamage)
@@ -2652,15 +2652,15 @@ namespace Metalbound
         /// a 0.05 m probe. The drop's own colliders and any character are ignored, so only terrain
         /// or objects brace it.
         /// </summary>
-        private bool IsAmmunitionBraced(Transform coin, Vector3 forceDirection)
+        private bool IsAmmunitionBraced(Transform ammunition, Vector3 forceDirection)
         {
-            Collider? collider = coin.GetComponent<Collider>();
-            Vector3 trackedPosition = collider != null ? collider.bounds.center : coin.position;
+            Collider? collider = ammunition.GetComponent<Collider>();
+            Vector3 trackedPosition = collider != null ? collider.bounds.center : ammunition.position;
             float probeRadius = collider != null ? Mathf.Clamp(collider.bounds.extents.magnitude * 0.25f, 0.03f, 0.12f) : 0.05f;
             RaycastHit[] hits = Physics.SphereCastAll(trackedPosition, probeRadius, forceDirection, coinBraceDistance.Value, ~0, QueryTriggerInteraction.Ignore);
             foreach (RaycastHit hit in hits)
             {
-                if (hit.collider == null || hit.collider.transform.IsChildOf(coin) || hit.collider.GetComponentInParent<Character>() != null)
+                if (hit.collider == null || hit.collider.transform.IsChildOf(ammunition) || hit.collider.GetComponentInParent<Character>() != null)
                 {
                     continue;
                 }
