@@ -268,7 +268,7 @@ namespace Metalbound
             extraMetalTokens = Config.Bind("Targeting", "Additional metal names", string.Empty, "Comma-separated material or prefab-name fragments treated as metal.");
             // Vanilla prefabs must exist before Jotunn items can clone them. The handler
             // unsubscribes itself so the items are registered once.
-            PrefabManager.OnVanillaPrefabsAvailable += AddMetallicTincture;
+            PrefabManager.OnVanillaPrefabsAvailable += RegisterMetalItems;
             Logger.LogInfo(PluginName + " " + PluginVersion + " loaded");
             harmony = Harmony.CreateAndPatchAll(typeof(Plugin).Assembly, PluginGuid);
             // The reflected members may be missing, and the features that use them check for null
@@ -284,7 +284,7 @@ namespace Metalbound
             }
         }
 
-        private void AddMetallicTincture()
+        private void RegisterMetalItems()
         {
             ItemConfig ironVialConfig = new ItemConfig
             {
@@ -374,7 +374,7 @@ namespace Metalbound
             lerasiumItem.ItemDrop.m_itemData.m_shared.m_maxStackSize = 10;
             ItemManager.Instance.AddItem(lerasiumItem);
 
-            PrefabManager.OnVanillaPrefabsAvailable -= AddMetallicTincture;
+            PrefabManager.OnVanillaPrefabsAvailable -= RegisterMetalItems;
             Logger.LogInfo("Registered metal vials, the combined Allomantic Tincture, and Lerasium Bead.");
         }
 
@@ -690,7 +690,7 @@ namespace Metalbound
             else
             {
                 RemoveTinEffects(player);
-                HideTinSenseLines();
+                ClearTinSenses();
             }
         }
 
@@ -766,7 +766,7 @@ namespace Metalbound
             }
         }
 
-        private void HideTinSenseLines()
+        private void ClearTinSenses()
         {
             sensedTinEnemies.Clear();
             sensedIncomingProjectiles.Clear();
@@ -2168,7 +2168,7 @@ namespace Metalbound
         }
 
         [HarmonyPatch(typeof(Player), nameof(Player.ConsumeItem))]
-        private static class ConsumeTincturePatch
+        private static class ConsumeMetalItemPatch
         {
             /// <summary>
             /// Returning false skips the game's consume with a false result, so the item stays in
@@ -3152,7 +3152,7 @@ namespace Metalbound
             CloseMetalWheelIfNeeded();
             RemoveTinEffects(Player.m_localPlayer);
             PersistReserve();
-            PrefabManager.OnVanillaPrefabsAvailable -= AddMetallicTincture;
+            PrefabManager.OnVanillaPrefabsAvailable -= RegisterMetalItems;
             harmony?.UnpatchSelf();
             Instance = null;
             if (anchorLine != null)
