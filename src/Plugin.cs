@@ -730,7 +730,7 @@ namespace Metalbound
                 // with many colliders is tested only once.
                 if (character != null && character != player && !character.IsDead() && Vector3.Distance(player.GetCenterPoint(), character.GetCenterPoint()) <= effectiveEnemyRange && enemiesSeen.Add(character) && BaseAI.IsEnemy(player, character))
                 {
-                        nearbyEnemies.Add(character);
+                    nearbyEnemies.Add(character);
                 }
                 Projectile? projectile = collider != null ? collider.GetComponentInParent<Projectile>() : null;
                 if (projectile == null || !projectilesSeen.Add(projectile))
@@ -1508,11 +1508,10 @@ namespace Metalbound
             reserveOwner = player;
             // The Tin Senses effect, if added, was added to the previous Player object.
             tinFinderAdded = false;
-            float legacyReserve;
             // The single combined-reserve key seeds any metal that has no key of its own. Without
             // either key, a new character starts at the starting-reserve setting, clamped to the
             // maximum. Example: starting 120, maximum 100 gives 100 per metal.
-            float fallback = TryLoadReserve(player, ReserveDataKey, out legacyReserve) ? legacyReserve : Mathf.Clamp(startingReserve.Value, 0f, maximumReserve.Value);
+            float fallback = TryLoadReserve(player, ReserveDataKey, out float legacyReserve) ? legacyReserve : Mathf.Clamp(startingReserve.Value, 0f, maximumReserve.Value);
             bool hasIron = TryLoadReserve(player, IronReserveDataKey, out ironReserve);
             bool hasSteel = TryLoadReserve(player, SteelReserveDataKey, out steelReserve);
             bool hasPewter = TryLoadReserve(player, PewterReserveDataKey, out pewterReserve);
@@ -1873,7 +1872,7 @@ namespace Metalbound
             {
                 return MetalType.Copper;
             }
-            return prefabName.StartsWith(TincturePrefabName, StringComparison.Ordinal) ? MetalType.Combined : (MetalType?)null;
+            return prefabName.StartsWith(TincturePrefabName, StringComparison.Ordinal) ? MetalType.Combined : null;
         }
 
         private static bool IsLerasium(ItemDrop.ItemData item)
