@@ -123,7 +123,8 @@ namespace Host
             if (Player != null)
             {
                 camera.transform.position = Player.GetEyePoint();
-                Player.transform.rotation = Quaternion.LookRotation(new Vector3(lookDirection.x, 0f, lookDirection.z).sqrMagnitude > 0f ? new Vector3(lookDirection.x, 0f, lookDirection.z) : Player.transform.forward);
+                Vector3 flatLook = new Vector3(lookDirection.x, 0f, lookDirection.z);
+                Player.transform.rotation = Quaternion.LookRotation(flatLook.sqrMagnitude > 0f ? flatLook : Player.transform.forward);
             }
             camera.transform.rotation = Quaternion.LookRotation(lookDirection);
         }
@@ -190,11 +191,7 @@ namespace Host
             return shared;
         }
 
-        private static StatusEffect Effect(string name, string displayName)
-        {
-            StatusEffect effect = new StatusEffect { name = name, m_name = displayName };
-            return effect;
-        }
+        private static StatusEffect Effect(string name, string displayName) => new StatusEffect { name = name, m_name = displayName };
 
         private void Piece(string name, string material)
         {
